@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Threading;
+using Environment = System.Environment;
 
 namespace ChaosMod.Mechanics.Voice;
 
