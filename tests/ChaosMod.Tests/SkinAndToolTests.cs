@@ -61,7 +61,7 @@ public class SkinAndToolTests
         var log = Host.Output(XCskinAssetPreloader.PreloadAll);
         File.Delete(Path.Combine(folder, "good.txt"));
 
-        Assert.Single(Regex.Matches(log, "Preload failed: res://preload/bad.ogg ex="));
+        Assert.Equal("Preload failed: res://preload/bad.ogg ex=", Assert.Single(Regex.Matches(log, "Preload failed: .*? ex=")).Value);
         // Gone from disk, so only the preload can have loaded it into the cache.
         Assert.NotNull(ResourceLoader.Load<Resource>("res://preload/good.txt", null, ResourceLoader.CacheMode.Reuse));
     }
