@@ -30,7 +30,6 @@ Console.WriteLine("== enter a rest site");
 await Hook.AfterRoomEntered(run, new RestSiteRoom());
 Console.WriteLine("== combat starts");
 var room = new CombatRoom();
-await Hook.AfterRoomEntered(run, room);
 await Hook.BeforeCombatStart(run, null);
 Console.WriteLine("== the local player takes 6 unblocked damage");
 var myCreature = new Creature(me);
