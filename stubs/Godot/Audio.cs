@@ -59,7 +59,10 @@ public static class ResourceLoader
         }
 
         resource.ResourcePath = path;
-        _cache[path] = resource;
+        if (cacheMode == CacheMode.Reuse)
+        {
+            _cache[path] = resource;
+        }
         return (T)(object)resource;
     }
 }
