@@ -175,12 +175,11 @@ public static class XCskinVoicePlayer
         tween.SetEase(Tween.EaseType.Out);
         tween.SetTrans(Tween.TransitionType.Cubic);
         // Godot AudioStreamPlayer has no Modulate. Fade by volume in dB.
-        var ownerAtStart = owner;
         tween.TweenProperty(player, "volume_db", -80.0, durationSeconds);
         tween.TweenCallback(Callable.From(() =>
         {
             if (AppDomain.CurrentDomain.GetData(SharedVoiceOwnerKey) is string currentOwner &&
-                string.Equals(currentOwner, ownerAtStart, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(currentOwner, owner, StringComparison.OrdinalIgnoreCase) &&
                 GodotObject.IsInstanceValid(player))
             {
                 player.Stop();
