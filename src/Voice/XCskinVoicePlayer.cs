@@ -219,7 +219,7 @@ public static class XCskinVoicePlayer
 
         if (root == null)
         {
-            root = MegaCrit.Sts2.Core.Nodes.NGame.Instance;
+            root = NGame.Instance;
         }
         if (root == null)
         {
